@@ -66,7 +66,7 @@ namespace paui_installer
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     txtTitle.Text = $"PAUI+ {_settings.current_version}";
-                    btnPauiDownload.IsEnabled = true;
+                    btnPauiDownload.IsEnabled = _updateInfo != null;
                 }));
 
                 if (File.Exists(pauiPlusPath))
@@ -83,9 +83,9 @@ namespace paui_installer
         {
             try
             {
-                string svcFile = @"C:\paui\core\paui_ws\paui_ws.exe";
-                string svcFolder = @"C:\paui\core\paui_ws";
-                string svcFolder2 = @"C:\paui\core\service";
+                string svcFile = DownloaderClass.pathPauiPlus + @"\paui_ws\paui_ws.exe";
+                string svcFolder = DownloaderClass.pathPauiPlus + @"\paui_ws";
+                string svcFolder2 = DownloaderClass.pathPauiPlus + @"\service";
 
                 ServiceManagerClass.StopUninstallAndCleanup("PAUIWS", TimeSpan.FromSeconds(20), svcFile, @svcFolder, svcFolder2);
                 MessageBox.Show("Service uninstalled successfully.", "Done", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -183,13 +183,17 @@ namespace paui_installer
                     catch (Exception ex)
                     {
                         MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
                     }
                 }
 
                 if (id == 1)
                 {
-                    _settings.current_version = _updateInfo.paui.version;
-                    _settings.Save();
+                    if (_isUpdate)
+                    {
+                        _settings.current_version = _updateInfo.paui.version;
+                        _settings.Save();
+                    }
                     StartPauiDownload(2, "NGINX Server", _updateInfo.nginx.download_url, _updateInfo.nginx.filename, DownloaderClass.pathNginxServer, _updateInfo.nginx.version, removeZipFolder: "nginx-1.28.0");
                 }
                 else if (id == 2)
@@ -338,6 +342,7 @@ namespace paui_installer
                     {
                         StatusText.Text = "Extraction failed: " + ex.Message;
                     }));
+                    throw;
                 }
             }
             else

@@ -153,6 +153,8 @@ namespace paui_installer.Classes
                 using var partStream = new FileStream(file, FileMode.Open, FileAccess.Read);
                 await partStream.CopyToAsync(dest);
             }
+            foreach (var file in tempFiles)
+                File.Delete(file);
 
             return true;
         }
@@ -195,7 +197,9 @@ namespace paui_installer.Classes
                         string relativePath = entry.FullName.Substring((removeFolder + "/").Length);
                         if (string.IsNullOrWhiteSpace(relativePath)) continue;
 
-                        string destPath = Path.Combine(destination, relativePath);
+                        string destPath = Path.GetFullPath(Path.Combine(destination, relativePath));
+                        if (!destPath.StartsWith(Path.GetFullPath(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                            throw new IOException($"Zip entry '{entry.FullName}' would be extracted outside '{destination}'.");
 
                         if (entry.FullName.EndsWith("/"))
                         {
@@ -221,7 +225,7 @@ namespace paui_installer.Classes
                 CreateNoWindow = true
             };
 
-            var process = new Process { StartInfo = psi };
+            using var process = new Process { StartInfo = psi };
             process.Start();
             process.WaitForExit();
 

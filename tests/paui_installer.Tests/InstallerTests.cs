@@ -126,6 +126,11 @@ namespace paui_installer.Tests
             Assert.Equal("conf", File.ReadAllText(Path.Combine(DownloaderClass.pathNginxServer, "conf", "nginx.conf")));
             Assert.True(Directory.Exists(Path.Combine(DownloaderClass.pathNginxServer, "logs")));
             Assert.False(Directory.Exists(Path.Combine(DownloaderClass.pathNginxServer, "nginx-1.28.0")));
+
+            string climbingZipPath = Path.Combine(root, "nginx-climbing.zip");
+            MakeZip(climbingZipPath, ("nginx-1.28.0/../outside.txt", Encoding.UTF8.GetBytes("out")));
+            Assert.Throws<IOException>(() => DownloaderClass.ExtractWithoutTopFolder(climbingZipPath, DownloaderClass.pathNginxServer, "nginx-1.28.0"));
+            Assert.False(File.Exists(Path.Combine(DownloaderClass.pathNginxServer, "..", "outside.txt")));
         }
 
         [Fact]
