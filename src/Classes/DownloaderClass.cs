@@ -22,27 +22,27 @@ namespace paui_installer.Classes
         }
         public static string pathPauiPlus
         {
-            get { return System.IO.Path.Combine(new string[] { systemDrive + @"\paui\core" }); }
+            get { return systemDrive + @"\paui\core"; }
         }
 
         public static string pathPauiBackUp
         {
-            get { return System.IO.Path.Combine(new string[] { systemDrive + @"\paui\backup" }); }
+            get { return systemDrive + @"\paui\backup"; }
         }
 
         public static string pathNginxServer
         {
-            get { return System.IO.Path.Combine(new string[] { systemDrive + @"\paui\components\server\nginx" }); }
+            get { return systemDrive + @"\paui\components\server\nginx"; }
         }
 
         public static string pathMySQL
         {
-            get { return System.IO.Path.Combine(new string[] { systemDrive + @"\paui\components\server\mysql" }); }
+            get { return systemDrive + @"\paui\components\server\mysql"; }
         }
 
         public static string pathPhp
         {
-            get { return System.IO.Path.Combine(new string[] { systemDrive + @"\paui\components\php" }); }
+            get { return systemDrive + @"\paui\components\php"; }
         }
 
         public static string pathTempFolder
