@@ -104,8 +104,6 @@ namespace paui_installer.Classes
             string[] tempFiles = new string[parallelParts];
             var stopwatch = Stopwatch.StartNew();
             long totalDownloaded = 0;
-            var partProgress = new long[parallelParts];
-            int lastPercent = 0;
 
             for (int i = 0; i < parallelParts; i++)
             {
@@ -114,7 +112,6 @@ namespace paui_installer.Classes
                 string tempPath = Path.GetTempFileName();
                 tempFiles[i] = tempPath;
 
-                int index = i;
                 tasks.Add(Task.Run(async () =>
                 {
                     var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -131,12 +128,10 @@ namespace paui_installer.Classes
                     {
                         await file.WriteAsync(buffer.AsMemory(0, read));
                         Interlocked.Add(ref totalDownloaded, read);
-                        partProgress[index] += read;
 
                         if (progress != null)
                         {
                             int percent = (int)(totalDownloaded * 100 / totalSize);
-                            lastPercent = percent;
                             string speed = FormatSpeed(totalDownloaded / stopwatch.Elapsed.TotalSeconds);
                             string sizeInfo = $"{FormatSize(totalDownloaded)} of {FormatSize(totalSize)}";
                             progress.Report((percent, speed, sizeInfo));
