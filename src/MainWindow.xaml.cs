@@ -87,7 +87,7 @@ namespace paui_installer
                 string svcFolder = DownloaderClass.pathPauiPlus + @"\paui_ws";
                 string svcFolder2 = DownloaderClass.pathPauiPlus + @"\service";
 
-                ServiceManagerClass.StopUninstallAndCleanup("PAUIWS", TimeSpan.FromSeconds(20), svcFile, @svcFolder, svcFolder2);
+                ServiceManagerClass.StopUninstallAndCleanup("PAUIWS", TimeSpan.FromSeconds(20), svcFile, svcFolder, svcFolder2);
                 MessageBox.Show("Service uninstalled successfully.", "Done", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)
@@ -209,7 +209,7 @@ namespace paui_installer
                         StatusText.Text = $"Installing VC++ Runtime...";
                     }));
 
-                    PHPClass.GeneratePHPIniDefault(_updateInfo.php.version, false, out string GeneratedPath);
+                    PHPClass.GeneratePHPIniDefault(_updateInfo.php.version, false, out _);
 
                     if (!DownloaderClass.IsVcRedistInstalled())
                     {
@@ -304,9 +304,9 @@ namespace paui_installer
             if (downloadSuccess)
             {
 
-                string status = Application.Current.Dispatcher.Invoke<string>(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
-                    return StatusText.Text = $"Extracting...";
+                    StatusText.Text = $"Extracting...";
                 });
 
                 try
