@@ -220,18 +220,18 @@ namespace paui_installer
 
                         int exitCode = DownloaderClass.InstallExe(installerPath);
 
-                        bool Reboot = false;
+                        bool installed = false;
                         string message = string.Empty;
 
                         switch (exitCode)
                         {
-                            case 0: Reboot = true; message = "Installed successfully."; break;
-                            case 3010: Reboot = true; message = "Installation successful but requires reboot. Restarting system..."; break;
+                            case 0: installed = true; message = "Installed successfully."; break;
+                            case 3010: installed = true; message = "Installation successful but requires reboot. Restarting system..."; break;
                             case 1603: message = "Fatal error during installation."; break;
                             case 1618: message = "Another installation is in progress."; break;
                             default: message = $"Installer exited with code: {exitCode}"; break;
                         }
-                        if (Reboot)
+                        if (installed)
                         {
                             if (exitCode == 3010) // Reboot only when needed.
                             {
